@@ -128,11 +128,8 @@ namespace StorageSorter
 
         private static void Report(PlanResult plan)
         {
-            int boxes = plan.Target.Keys.Count(s =>
-            {
-                int[] pairs = ((Data_Container)s.Tag).productInfoArray;
-                return pairs[s.SlotIndex * 2] >= 0 && pairs[s.SlotIndex * 2 + 1] >= 0;
-            });
+            // Locked slots hold no box, so every box read now stands in a planned slot.
+            int boxes = Snapshot().Count(s => s.HasBox);
             if (boxes < plan.BoxesAfter)
             {
                 Plugin.Log.LogWarning(string.Format("{0} of {1} planned box(es) are in storage after the sort.", boxes, plan.BoxesAfter));
